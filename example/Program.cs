@@ -58,16 +58,21 @@ internal static class Program
                     Console.WriteLine(frame.GetHoverText());
                     break;
                 case "use" when frame != null:
-                    KeyCode modifier = words.Length < 2 ? KeyCode.None
-                        : words[1] == "shift" ? KeyCode.LeftShift : words[1] == "alt" ? KeyCode.LeftAlt : words[1] == "ctrl" ? KeyCode.LeftControl : KeyCode.Escape;
-                    if (modifier == KeyCode.Escape)
+                    KeyCode? modifier = words.Length < 2 ? KeyCode.None : words[1] switch
+                    {
+                        "shift" => KeyCode.LeftShift,
+                        "alt" => KeyCode.LeftAlt,
+                        "ctrl" => KeyCode.LeftControl,
+                        _ => null
+                    };
+                    if (modifier == null)
                     {
                         Console.WriteLine("Unknown modifier: " + words[1]);
                         break;
                     }
-                    Host.SetKey(modifier, true);
+                    Host.SetKey(modifier.Value, true);
                     frame.Interact(Player.m_localPlayer, false, false);
-                    Host.SetKey(modifier, false);
+                    Host.SetKey(modifier.Value, false);
                     break;
                 case "hover":
                 case "use":

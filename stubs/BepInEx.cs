@@ -19,12 +19,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public static class Paths
@@ -76,7 +74,6 @@ namespace BepInEx.Configuration
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
-            ConfigFilePath = configPath;
             if (!File.Exists(configPath))
                 return;
 
@@ -91,8 +88,6 @@ namespace BepInEx.Configuration
             }
         }
 
-        public string ConfigFilePath { get; }
-
         /// <summary>The value comes from the file when it has this entry, else it is the default.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
@@ -100,7 +95,7 @@ namespace BepInEx.Configuration
             if (m_entries.TryGetValue(definition, out var existing))
                 return (ConfigEntry<T>)existing;
 
-            var entry = new ConfigEntry<T>(definition, defaultValue, description);
+            var entry = new ConfigEntry<T>(definition, defaultValue);
             if (m_fileValues.TryGetValue(definition, out string text))
                 entry.SetSerializedValue(text);
             m_entries[definition] = entry;
@@ -113,15 +108,12 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigDefinition definition, string description)
+        protected ConfigEntryBase(ConfigDefinition definition)
         {
             Definition = definition;
-            Description = description;
         }
 
         public ConfigDefinition Definition { get; }
-        public string Description { get; }
-        public abstract object BoxedValue { get; }
 
         /// <summary>Sets the value from its text form, as written in a .cfg file.</summary>
         public abstract void SetSerializedValue(string value);
@@ -131,7 +123,7 @@ namespace BepInEx.Configuration
     {
         private T m_value;
 
-        internal ConfigEntry(ConfigDefinition definition, T defaultValue, string description) : base(definition, description)
+        internal ConfigEntry(ConfigDefinition definition, T defaultValue) : base(definition)
         {
             m_value = defaultValue;
         }
@@ -149,8 +141,6 @@ namespace BepInEx.Configuration
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
-
-        public override object BoxedValue => Value;
 
         public override void SetSerializedValue(string value)
             => Value = (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);

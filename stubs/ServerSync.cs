@@ -7,7 +7,6 @@ namespace ServerSync
 {
     public class ConfigSync
     {
-        public readonly string Name;
         public string DisplayName;
         public string CurrentVersion;
         public string MinimumRequiredVersion;
@@ -19,7 +18,6 @@ namespace ServerSync
 
         public ConfigSync(string name)
         {
-            Name = name;
         }
 
         public void AddLockingConfigEntry<T>(ConfigEntry<T> lockingConfig)

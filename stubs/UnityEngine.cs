@@ -226,10 +226,9 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-            => new Sprite { texture = texture, rect = rect };
+            => new Sprite { texture = texture };
     }
 
     public struct Rect
@@ -285,7 +284,6 @@ namespace UnityEngine
     public static class Mathf
     {
         public static float Max(float a, float b) => a > b ? a : b;
-        public static float Min(float a, float b) => a < b ? a : b;
         public static float Abs(float f) => Math.Abs(f);
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static bool Approximately(float a, float b) => Abs(b - a) < Max(1E-06f * Max(Abs(a), Abs(b)), float.Epsilon * 8f);
@@ -379,7 +377,6 @@ namespace UnityEngine
     {
         public Collider collider;
         public float distance;
-        public Vector3 point;
         public Transform transform => collider != null ? collider.transform : null;
     }
 
@@ -435,7 +432,7 @@ namespace UnityEngine
                 if (missed || (found && near >= hitInfo.distance))
                     continue;
 
-                hitInfo = new RaycastHit { collider = box, distance = near, point = ray.origin + ray.direction * near };
+                hitInfo = new RaycastHit { collider = box, distance = near };
                 found = true;
             }
             return found;
@@ -445,11 +442,8 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public class HeaderAttribute : Attribute
     {
-        public readonly string header;
-
         public HeaderAttribute(string header)
         {
-            this.header = header;
         }
     }
 
@@ -678,7 +672,7 @@ namespace UnityEngine.Audio
         {
             this.name = name;
             foreach (string path in groupPaths)
-                m_groups.Add(new AudioMixerGroup { name = path.Split('/').Last(), audioMixer = this, m_path = path });
+                m_groups.Add(new AudioMixerGroup { name = path.Split('/').Last(), m_path = path });
         }
 
         /// <summary>The groups whose path holds the given part.</summary>
@@ -689,6 +683,5 @@ namespace UnityEngine.Audio
     public class AudioMixerGroup : Object
     {
         internal string m_path;
-        public AudioMixer audioMixer;
     }
 }

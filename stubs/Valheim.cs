@@ -123,13 +123,13 @@ public class ZNetScene : MonoBehaviour
         yield return hammer;
 
         var workbench = new GameObject("piece_workbench", true);
-        workbench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
+        workbench.AddComponent<CraftingStation>();
         yield return workbench;
 
         foreach (string item in new[] { "Wood", "FineWood", "Resin", "Dandelion", "Bloodbag" })
         {
             var prefab = new GameObject(item, true);
-            prefab.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + item.ToLowerInvariant();
+            prefab.AddComponent<ItemDrop>();
             yield return prefab;
         }
     }
@@ -284,11 +284,7 @@ public class PlayerProfile
     public long GetPlayerID() => m_playerID;
 }
 
-public class Character : MonoBehaviour
-{
-}
-
-public class Humanoid : Character
+public class Humanoid : MonoBehaviour
 {
 }
 
@@ -369,7 +365,6 @@ public class ItemDrop : MonoBehaviour
 
         public class SharedData
         {
-            public string m_name = "";
             public PieceTable m_buildPieces;
         }
     }
@@ -382,7 +377,6 @@ public class PieceTable : MonoBehaviour
 
 public class CraftingStation : MonoBehaviour
 {
-    public string m_name = "";
 }
 
 public class Piece : MonoBehaviour
