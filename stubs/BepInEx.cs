@@ -81,10 +81,11 @@ namespace BepInEx.Configuration
             foreach (string raw in File.ReadAllLines(configPath))
             {
                 string line = raw.Trim();
+                int equals = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]"))
                     section = line.Substring(1, line.Length - 2).Trim();
-                else if (!line.StartsWith("#") && line.IndexOf('=') > 0)
-                    m_fileValues[new ConfigDefinition(section, line.Substring(0, line.IndexOf('=')).Trim())] = line.Substring(line.IndexOf('=') + 1).Trim();
+                else if (!line.StartsWith("#") && equals > 0)
+                    m_fileValues[new ConfigDefinition(section, line.Substring(0, equals).Trim())] = line.Substring(equals + 1).Trim();
             }
         }
 
