@@ -120,22 +120,30 @@ namespace EvvaRel
             foreach (var file in jsonFilePath("Translation", "*.json"))
             {
                 string languageName = Path.GetFileNameWithoutExtension(file);
-                // Reading and parsing are not guarded; one unreadable or malformed file throws out
-                // of the loop, and the files after it are not loaded.
-                string json = File.ReadAllText(file);
-                JsonData translationsJson = JsonMapper.ToObject(json);
-                Dictionary<string, string> translations = new Dictionary<string, string>();
-                foreach (string key in translationsJson.Keys)
+                // An unreadable or malformed file, or one that is not an object, is skipped, and the
+                // files after it are still loaded.
+                Dictionary<string, string> translations = null;
+                try
                 {
-                    // Every value is stored through ToString, so a nested object or number becomes
-                    // its text form.
-                    translations[key] = translationsJson[key].ToString();
+                    string json = File.ReadAllText(file);
+                    JsonData translationsJson = JsonMapper.ToObject(json);
+                    translations = new Dictionary<string, string>();
+                    foreach (string key in translationsJson.Keys)
+                    {
+                        // Every value is stored through ToString, so a nested object or number becomes
+                        // its text form.
+                        translations[key] = translationsJson[key].ToString();
+                    }
+                }
+                catch (Exception)
+                {
+                    translations = null;
                 }
                 if (translations != null)
                 {
-                    // Add throws if the language is already present, for example when loadJson
-                    // runs twice, because the static dictionary is never cleared.
-                    BrivovelTranslator.translations.Add(languageName, translations);
+                    // Replaces a language already present, for example when loadJson runs again after
+                    // a plug-in reload, because the static dictionary is never cleared.
+                    BrivovelTranslator.translations[languageName] = translations;
                     Debug.Log("EvvaRel: Json Files Language: " + languageName);
                     j++;
                 }

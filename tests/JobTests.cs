@@ -23,12 +23,16 @@ namespace EvvaRel.Tests
             Assert.Equal(6, Launch.PaintingPiecePrefabs.Count);
             Assert.Equal("Small painting", BrivovelTranslator.getLanguage("English")["piece_painting_small"]);
             Assert.Equal("Kleines Bild", BrivovelTranslator.getLanguage("German")["piece_painting_small"]);
+            Assert.Null(BrivovelTranslator.getLanguage("Broken"));
             Assert.Contains(Launch.PluginGUID, Harmony.GetPatchInfo(AccessTools.Method(typeof(ZNetScene), "Awake")).Owners);
             Assert.Contains(Launch.PluginGUID, Harmony.GetPatchInfo(AccessTools.Method(typeof(AudioMan), "Awake")).Owners);
 
             Object.Destroy(World.Plugin);
 
             Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Launch.PluginGUID));
+
+            World.Start();
+            Assert.Contains(Launch.PluginGUID, Harmony.GetPatchInfo(AccessTools.Method(typeof(ZNetScene), "Awake")).Owners);
         }
 
         [Fact]

@@ -35,8 +35,8 @@ namespace EvvaRel.Tests
             File.WriteAllText(Path.Combine(ConfigPath, Launch.PluginGUID + ".cfg"), "[Editor]\nMaxZoom = 3\n");
             File.Copy(Path.Combine(SourceDir(), "..", "config", "EvvaRel-translation", "English.json"), Path.Combine(translations, "English.json"), true);
             File.WriteAllText(Path.Combine(translations, "German.json"), "{\"piece_painting_small\": \"Kleines Bild\", \"paintingframe_use_change\": \"Nächstes Bild\"}");
+            File.WriteAllText(Path.Combine(translations, "Broken.json"), "[\"Bild\", \"Rahmen\"]");
             Paths.ConfigPath = ConfigPath;
-            BrivovelTranslator.translations.Clear();
 
             Plugin = new GameObject("BepInEx_Manager");
             Plugin.AddComponent<Launch>();
