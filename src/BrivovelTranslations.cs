@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using LitJson2;
+using LitJson;
 using System.IO;
 using UnityEngine;
 using BepInEx;
