@@ -337,11 +337,9 @@ namespace EvvaRel
             return result;
         }
 
-        private static string GetHoverNameForPrefab(GameObject prefabName)
+        private static string GetHoverNameForPrefab(GameObject prefab)
         {
-            var p = prefabName.GetComponent<Piece>();
-            var name = p.m_name;
-            return name;
+            return prefab.GetComponent<Piece>().m_name;
         }
 
         private static void ConfigurePiece(ZNetScene zNetScene, GameObject prefab)
