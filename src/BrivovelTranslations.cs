@@ -115,8 +115,7 @@ namespace EvvaRel
         }
         private void LoadTranslations()
         {
-            // Counts the languages actually added.
-            int j = 0;
+            int languagesLoaded = 0;
             foreach (var file in jsonFilePath("Translation", "*.json"))
             {
                 string languageName = Path.GetFileNameWithoutExtension(file);
@@ -145,7 +144,7 @@ namespace EvvaRel
                     // a plug-in reload, because the static dictionary is never cleared.
                     BrivovelTranslator.translations[languageName] = translations;
                     Debug.Log("EvvaRel: Json Files Language: " + languageName);
-                    j++;
+                    languagesLoaded++;
                 }
                 else
                 {
@@ -153,7 +152,7 @@ namespace EvvaRel
                 }
             }
 
-            Debug.Log("EvvaRel: Translation JsonFiles Loaded: " + j);
+            Debug.Log("EvvaRel: Translation JsonFiles Loaded: " + languagesLoaded);
         }
     }
 }
