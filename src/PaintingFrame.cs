@@ -944,9 +944,10 @@ namespace EvvaRel
                 return false;
 
             Ray ray = new Ray(cam.transform.position, cam.transform.forward);
-            // Mask -5 is every layer except layer 2, Unity's Ignore Raycast layer. Triggers are
-            // ignored and range is 10 units. A child collider of this frame counts as a hit.
-            if (!Physics.Raycast(ray, out var hit, 10f, -5, QueryTriggerInteraction.Ignore))
+            // The default layers are every layer except layer 2, Unity's Ignore Raycast layer.
+            // Triggers are ignored and range is 10 units. A child collider of this frame counts as
+            // a hit.
+            if (!Physics.Raycast(ray, out var hit, 10f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
                 return false;
 
             var hitTransform = hit.transform;

@@ -400,6 +400,9 @@ namespace UnityEngine
 
     public static class Physics
     {
+        /// <summary>Every layer but layer 2, Ignore Raycast.</summary>
+        public const int DefaultRaycastLayers = ~(1 << 2);
+
         /// <summary>The nearest box within range whose layer is in the mask.</summary>
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
