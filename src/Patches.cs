@@ -62,7 +62,7 @@ namespace EvvaRel
     /// </summary>
     public static class PrefabSetup
     {
-        private static ZNetScene m_znetScene;
+        private static ZNetScene s_znetScene;
         private static Sprite s_fallbackPieceIcon;
 
         public static void SetupAndRegisterPaintingPrefab(ZNetScene zNetScene, GameObject prefab)
@@ -76,7 +76,7 @@ namespace EvvaRel
             // Cached here because AddResource looks items up through this field, not a parameter.
             // It must be set before ConfigurePaintingPrefab, or every AddResource call logs a
             // warning and adds nothing.
-            m_znetScene = zNetScene;
+            s_znetScene = zNetScene;
 
             // Configuration runs before the prefab is added to the scene lists, so it is complete
             // by the time the prefab can be looked up by name.
@@ -571,7 +571,7 @@ namespace EvvaRel
         /// </summary>
         private static void AddResource(Piece piece, string itemName, int amount, int amountPerLevel = 0, bool recover = true)
         {
-            if (piece == null || m_znetScene == null)
+            if (piece == null || s_znetScene == null)
             {
                 Debug.LogWarning($"[EvvaRel] AddResource failed for '{itemName}'");
                 return;
@@ -583,7 +583,7 @@ namespace EvvaRel
                 reqs.AddRange(piece.m_resources);
             }
 
-            GameObject itemPrefab = FindPrefabInZNet(itemName, m_znetScene);
+            GameObject itemPrefab = FindPrefabInZNet(itemName, s_znetScene);
             if (itemPrefab == null)
             {
                 Debug.LogWarning($"[EvvaRel] AddResource: could not find item '{itemName}' in ZNetScene");
