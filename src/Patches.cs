@@ -321,7 +321,7 @@ namespace EvvaRel
 
             if (fullList == null || fullList.Count == 0)
             {
-                Debug.LogWarning($"[EvvaRel] BuildTextureListForPrefab '" + prefabName + "' - Launch.AllPaintingTextures is empty");
+                Debug.LogWarning($"[EvvaRel] BuildTextureListForPrefab '{prefabName}' - Launch.AllPaintingTextures is empty");
                 return result;
             }
 
